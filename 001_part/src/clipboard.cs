@@ -220,7 +220,7 @@ static class FigureMetafile
         System.Drawing.Drawing2D.GraphicsPath p = new System.Drawing.Drawing2D.GraphicsPath(evenOdd ? System.Drawing.Drawing2D.FillMode.Alternate : System.Drawing.Drawing2D.FillMode.Winding);
         // Only absolute M, L, C and Z are understood. Case is ignored, so lowercase letters are
         // also treated as absolute. Every number is scaled to millimetres as it is read.
-        MatchCollection tokens = Regex.Matches(d, @"[MLCZ]|-?\d+(?:\.\d+)?(?:e[-+]?\d+)?", RegexOptions.IgnoreCase); int i = 0; Func<float> n = delegate { return float.Parse(tokens[i++].Value, CultureInfo.InvariantCulture) * scale; };
+        MatchCollection tokens = Regex.Matches(d, @"[MLCZ]|-?(?:\d+(?:\.\d+)?|\.\d+)(?:e[-+]?\d+)?", RegexOptions.IgnoreCase); int i = 0; Func<float> n = delegate { return float.Parse(tokens[i++].Value, CultureInfo.InvariantCulture) * scale; };
         PointF current = PointF.Empty; bool open = false;
         while (i < tokens.Count)
         {

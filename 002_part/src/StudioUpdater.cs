@@ -78,12 +78,14 @@ static class StudioUpdater
         for (int i=0;i<120;i++)
         {
             bool busy = false;
-            foreach (Process p in Process.GetProcesses())
+            Process[] processes = Process.GetProcesses();
+            foreach (Process p in processes)
             {
                 if (p.Id==me) continue;
                 // Processes whose module cannot be read are treated as not using the installation.
                 try { string file=p.MainModule.FileName; if (file!=null && file.StartsWith(root+"\\",StringComparison.OrdinalIgnoreCase)) { busy=true; break; } } catch {}
             }
+            foreach (Process p in processes) p.Dispose();
             if (!busy) return;
             Thread.Sleep(500);
         }
