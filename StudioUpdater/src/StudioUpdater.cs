@@ -21,7 +21,7 @@ static class StudioUpdater
     /// Prefixes with \\?\ for long-path support, so the argument must already be a full path, as
     /// returned by Full.
     /// </summary>
-    private static string L(string p) { return p.StartsWith("\\\\?\\") ? p : "\\\\?\\" + p; }
+    private static string LongPath(string p) { return p.StartsWith("\\\\?\\") ? p : "\\\\?\\" + p; }
     private static string Inside(string root, string relative)
     {
         // Rejects empty paths, any ".." segment, drive or stream colons and rooted paths before
@@ -39,7 +39,7 @@ static class StudioUpdater
     private static string Sha256(string file)
     {
         using (SHA256 sha = SHA256.Create())
-        using (FileStream s = File.OpenRead(L(file)))
+        using (FileStream s = File.OpenRead(LongPath(file)))
         {
             StringBuilder b = new StringBuilder();
             // Lowercase hex; the plan's sha256 is compared ordinally, so it must be lowercase too.
@@ -49,11 +49,11 @@ static class StudioUpdater
     }
     private static void Move(string from, string to)
     {
-        Directory.CreateDirectory(L(Path.GetDirectoryName(to)));
+        Directory.CreateDirectory(LongPath(Path.GetDirectoryName(to)));
         // Retries locked files: 41 attempts 250 ms apart, about 10 seconds, then rethrows.
         for (int attempt = 0; ; attempt++)
         {
-            try { File.Move(L(from), L(to)); return; }
+            try { File.Move(LongPath(from), LongPath(to)); return; }
             catch (IOException)
             {
                 if (attempt >= 40) throw;
@@ -108,7 +108,7 @@ static class StudioUpdater
     }
     static int Main(string[] args)
     {
-        // Both switches must be set before any System.IO call so that the \\?\ paths built by L
+        // Both switches must be set before any System.IO call so that the \\?\ paths built by LongPath
         // are accepted and not truncated at MAX_PATH.
         AppContext.SetSwitch("Switch.System.IO.UseLegacyPathHandling", false);
         AppContext.SetSwitch("Switch.System.IO.BlockLongPaths", false);
@@ -140,7 +140,7 @@ static class StudioUpdater
             {
                 string rel = (string)entry["path"];
                 string from = Inside(staging,rel), to = Inside(root,rel);
-                if (!File.Exists(L(from)) || Sha256(from)!=(string)entry["sha256"])
+                if (!File.Exists(LongPath(from)) || Sha256(from)!=(string)entry["sha256"])
                     throw new InvalidOperationException("Neue Datei fehlt oder ist beschädigt: " + rel);
                 replacements.Add(new string[] {from,to,Inside(backup,rel)});
             }
@@ -148,13 +148,13 @@ static class StudioUpdater
             {
                 // The installed file goes to backup before the new one takes its place; each move
                 // is recorded right after it succeeds, so rollback undoes only what happened.
-                if (File.Exists(L(r[1]))) { Move(r[1],r[2]); moved.Add(new KeyValuePair<string,string>(r[1],r[2])); }
+                if (File.Exists(LongPath(r[1]))) { Move(r[1],r[2]); moved.Add(new KeyValuePair<string,string>(r[1],r[2])); }
                 Move(r[0],r[1]); moved.Add(new KeyValuePair<string,string>(r[0],r[1]));
             }
             foreach (object o in (IEnumerable)plan["remove"])
             {
                 string target = Inside(root,(string)o);
-                if (File.Exists(L(target)))
+                if (File.Exists(LongPath(target)))
                 {
                     string old = Inside(backup,(string)o);
                     Move(target,old); moved.Add(new KeyValuePair<string,string>(target,old));
@@ -162,12 +162,12 @@ static class StudioUpdater
             }
             Dictionary<string,object> manifest = (Dictionary<string,object>)plan["manifest"];
             string finalManifest = Inside(root,(string)manifest["to"]);
-            if (File.Exists(L(finalManifest)))
+            if (File.Exists(LongPath(finalManifest)))
             {
                 string old = Inside(backup,(string)manifest["to"]);
                 Move(finalManifest,old); moved.Add(new KeyValuePair<string,string>(finalManifest,old));
             }
-            File.Copy(L(Full((string)manifest["from"])),L(finalManifest));
+            File.Copy(LongPath(Full((string)manifest["from"])),LongPath(finalManifest));
             // A null source marks a copied file, which rollback deletes instead of moving back.
             moved.Add(new KeyValuePair<string,string>(null,finalManifest));
             if (plan.ContainsKey("registry") && (bool)plan["registry"])
@@ -175,7 +175,7 @@ static class StudioUpdater
             ready = true; detail="Update auf " + version + " installiert.";
             // Backups are discarded only after everything succeeded; leftovers do not change the
             // result.
-            try { Directory.Delete(L(backup),true); } catch { }
+            try { Directory.Delete(LongPath(backup),true); } catch { }
         }
         catch (Exception e)
         {
@@ -185,7 +185,7 @@ static class StudioUpdater
             for (int i = moved.Count - 1; i >= 0; i--)
                 try
                 {
-                    if (moved[i].Key == null) File.Delete(L(moved[i].Value));
+                    if (moved[i].Key == null) File.Delete(LongPath(moved[i].Value));
                     else Move(moved[i].Value, moved[i].Key);
                 }
                 catch (Exception rollback) { detail += " | Rücknahme unvollständig: " + rollback.Message; }

@@ -68,29 +68,29 @@ static class OfficeClipboard
     }
     static byte[] DibFromPng(byte[] png)
     {
-        using (Bitmap source0 = new Bitmap(new MemoryStream(png)))
-        using (Bitmap source = new Bitmap(source0.Width, source0.Height, PixelFormat.Format24bppRgb))
+        using (Bitmap source = new Bitmap(new MemoryStream(png)))
+        using (Bitmap target = new Bitmap(source.Width, source.Height, PixelFormat.Format24bppRgb))
         {
-            source.SetResolution(source0.HorizontalResolution, source0.VerticalResolution);
+            target.SetResolution(source.HorizontalResolution, source.VerticalResolution);
             // A 24-bit target has no alpha, so transparent PNG pixels end up white instead of
             // black.
-            using (Graphics graphics = Graphics.FromImage(source)) { graphics.Clear(Color.White); graphics.DrawImage(source0, 0, 0, source0.Width, source0.Height); }
-            BitmapData data = source.LockBits(new Rectangle(0, 0, source.Width, source.Height), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
+            using (Graphics graphics = Graphics.FromImage(target)) { graphics.Clear(Color.White); graphics.DrawImage(source, 0, 0, source.Width, source.Height); }
+            BitmapData data = target.LockBits(new Rectangle(0, 0, target.Width, target.Height), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
             try
             {
                 // Addition binds tighter than &, so each row is padded up to a multiple of 4
                 // bytes. For example, width 5 gives 15 + 3 = 18, rounded down to 16.
-                int stride = source.Width * 3 + 3 & ~3; byte[] bytes = new byte[40 + stride * source.Height];
+                int stride = target.Width * 3 + 3 & ~3; byte[] bytes = new byte[40 + stride * target.Height];
                 // This writes the 40-byte BITMAPINFOHEADER. The positive height marks the rows as
                 // bottom-up. Resolution goes from dpi to pixels per metre, so 96 dpi becomes 3780.
-                using (BinaryWriter writer = new BinaryWriter(new MemoryStream(bytes))) { writer.Write(40); writer.Write(source.Width); writer.Write(source.Height); writer.Write((short)1); writer.Write((short)24); writer.Write(0); writer.Write(stride * source.Height); writer.Write((int)Math.Round(source0.HorizontalResolution / 0.0254)); writer.Write((int)Math.Round(source0.VerticalResolution / 0.0254)); writer.Write(0); writer.Write(0); }
+                using (BinaryWriter writer = new BinaryWriter(new MemoryStream(bytes))) { writer.Write(40); writer.Write(target.Width); writer.Write(target.Height); writer.Write((short)1); writer.Write((short)24); writer.Write(0); writer.Write(stride * target.Height); writer.Write((int)Math.Round(source.HorizontalResolution / 0.0254)); writer.Write((int)Math.Round(source.VerticalResolution / 0.0254)); writer.Write(0); writer.Write(0); }
                 byte[] row = new byte[stride];
                 // Rows are stored in reverse order to match the bottom-up header. Copying at most
                 // |Stride| bytes keeps a single row from reading into the next one.
-                for (int y = 0; y < source.Height; y++) { Marshal.Copy(new IntPtr(data.Scan0.ToInt64() + (long)y * data.Stride), row, 0, Math.Min(stride, Math.Abs(data.Stride))); Buffer.BlockCopy(row, 0, bytes, 40 + (source.Height - 1 - y) * stride, stride); }
+                for (int y = 0; y < target.Height; y++) { Marshal.Copy(new IntPtr(data.Scan0.ToInt64() + (long)y * data.Stride), row, 0, Math.Min(stride, Math.Abs(data.Stride))); Buffer.BlockCopy(row, 0, bytes, 40 + (target.Height - 1 - y) * stride, stride); }
                 return bytes;
             }
-            finally { source.UnlockBits(data); }
+            finally { target.UnlockBits(data); }
         }
     }
     static int Write(string[] args)
@@ -112,8 +112,8 @@ static class OfficeClipboard
         // emptied. A missing file therefore throws without clearing what is already on the
         // clipboard.
         byte[] emfBytes = emf != null ? File.ReadAllBytes(emf) : null;
-        byte[] graph = png != null ? File.ReadAllBytes(png) : null;
-        byte[] device = dib != null ? DibFromPng(File.ReadAllBytes(dib)) : null;
+        byte[] pngBytes = png != null ? File.ReadAllBytes(png) : null;
+        byte[] dibBytes = dib != null ? DibFromPng(File.ReadAllBytes(dib)) : null;
         // CF_UNICODETEXT must be null-terminated UTF-16, so the terminator is appended before
         // encoding.
         byte[] text = txt != null ? Encoding.Unicode.GetBytes(File.ReadAllText(txt, Encoding.UTF8) + "\0") : null;
@@ -135,8 +135,8 @@ static class OfficeClipboard
                     // the clipboard refused it.
                     if (SetClipboardData(CF_ENHMETAFILE, metafile) == IntPtr.Zero) { DeleteEnhMetaFile(metafile); throw new InvalidOperationException("SetClipboardData EMF failed"); }
                 }
-                if (graph != null) Put(RegisterClipboardFormat("PNG"), Global(graph));
-                if (device != null) Put(CF_DIB, Global(device));
+                if (pngBytes != null) Put(RegisterClipboardFormat("PNG"), Global(pngBytes));
+                if (dibBytes != null) Put(CF_DIB, Global(dibBytes));
                 if (text != null) Put(CF_UNICODETEXT, Global(text));
                 foreach (KeyValuePair<uint, byte[]> item in formats) Put(item.Key, Global(item.Value));
             }
@@ -169,16 +169,16 @@ static class OfficeClipboard
                 // numeric id.
                 names.Add(GetClipboardFormatName(format, buffer, buffer.Capacity) > 0 ? buffer.ToString() : "#" + format);
             }
-            IntPtr memory = GetClipboardData(CF_ENHMETAFILE);
-            if (memory != IntPtr.Zero)
+            IntPtr metafile = GetClipboardData(CF_ENHMETAFILE);
+            if (metafile != IntPtr.Zero)
             {
                 // The first call with a null buffer returns the required size. Sizes of zero, or
                 // of 64 MiB and above, are not saved.
-                uint needed = GetEnhMetaFileBits(memory, 0, null);
-                if (needed > 0 && needed < 64u << 20) { byte[] bytes = new byte[needed]; GetEnhMetaFileBits(memory, needed, bytes); File.WriteAllBytes(Path.Combine(folder, "clipboard.emf"), bytes); }
+                uint needed = GetEnhMetaFileBits(metafile, 0, null);
+                if (needed > 0 && needed < 64u << 20) { byte[] bytes = new byte[needed]; GetEnhMetaFileBits(metafile, needed, bytes); File.WriteAllBytes(Path.Combine(folder, "clipboard.emf"), bytes); }
             }
-            byte[] graph = GlobalBytes(GetClipboardData(png));
-            if (graph != null && graph.Length < 64 << 20) File.WriteAllBytes(Path.Combine(folder, "clipboard.png"), graph);
+            byte[] pngBytes = GlobalBytes(GetClipboardData(png));
+            if (pngBytes != null && pngBytes.Length < 64 << 20) File.WriteAllBytes(Path.Combine(folder, "clipboard.png"), pngBytes);
             byte[] drawing = GlobalBytes(GetClipboardData(RegisterClipboardFormat("Molecule Studio Drawing")));
             if (drawing != null && drawing.Length < 64u << 20) File.WriteAllBytes(Path.Combine(folder, "drawing.json"), drawing);
             byte[] cdx = GlobalBytes(GetClipboardData(RegisterClipboardFormat("ChemDraw Interchange Format")));
@@ -203,7 +203,7 @@ static class OfficeClipboard
 // them to integer EMF coordinates. The metafile comment carries the optional payload.
 static class FigureMetafile
 {
-    static float F(object value) { return Convert.ToSingle(value, CultureInfo.InvariantCulture); }
+    static float Number(object value) { return Convert.ToSingle(value, CultureInfo.InvariantCulture); }
     static Color? Paint(object value)
     {
         Dictionary<string, object> paint = value as Dictionary<string, object>;
@@ -212,7 +212,7 @@ static class FigureMetafile
         // stroke is then skipped.
         string hex = ((string)paint["color"]).TrimStart('#'); if (hex.Length != 6) return null;
         // Opacity is clamped to 0..1 before scaling. For example, 0.5 gives alpha 128.
-        float opacity = paint.ContainsKey("opacity") ? Math.Max(0, Math.Min(1, F(paint["opacity"]))) : 1;
+        float opacity = paint.ContainsKey("opacity") ? Math.Max(0, Math.Min(1, Number(paint["opacity"]))) : 1;
         return Color.FromArgb((int)Math.Round(opacity * 255), Convert.ToInt32(hex.Substring(0, 2), 16), Convert.ToInt32(hex.Substring(2, 2), 16), Convert.ToInt32(hex.Substring(4, 2), 16));
     }
     static System.Drawing.Drawing2D.GraphicsPath PathOf(string d, float scale, bool evenOdd)
@@ -241,7 +241,7 @@ static class FigureMetafile
         Dictionary<string, object> document = (Dictionary<string, object>)serializer.DeserializeObject(File.ReadAllText(figureFile, Encoding.UTF8));
         // Any unit other than "mm" is read as points: 72 pt becomes 25.4 mm.
         float toMM = (string)document["unit"] == "mm" ? 1f : 25.4f / 72f;
-        float width = F(document["width"]) * toMM, height = F(document["height"]) * toMM;
+        float width = Number(document["width"]) * toMM, height = Number(document["height"]) * toMM;
         // The negated comparison also rejects NaN sizes. Each side must be greater than 0 and at
         // most 2000 mm.
         if (!(width > 0 && height > 0 && width <= 2000 && height <= 2000)) throw new System.IO.InvalidDataException("Ungültige Abbildungsgröße.");
@@ -294,7 +294,7 @@ static class FigureMetafile
             Color? fill = item.ContainsKey("fill") ? Paint(item["fill"]) : null;
             if (fill.HasValue) using (SolidBrush brush = new SolidBrush(fill.Value)) g.FillPath(brush, path);
             Color? stroke = item.ContainsKey("stroke") ? Paint(item["stroke"]) : null;
-            float width = item.ContainsKey("strokeWidth") ? F(item["strokeWidth"]) * toMM : 0;
+            float width = item.ContainsKey("strokeWidth") ? Number(item["strokeWidth"]) * toMM : 0;
             // A path with no valid stroke colour, or with a non-positive width, is only filled.
             if (!stroke.HasValue || width <= 0) return;
             using (Pen pen = new Pen(stroke.Value, width))
@@ -308,7 +308,7 @@ static class FigureMetafile
             // GDI+ dash entries are multiples of the pen width, so millimetre lengths are divided
             // by the width. A 2 mm dash with a 0.5 mm pen becomes 4. A pattern with fewer than two
             // entries leaves the line solid.
-            if (rawPattern != null) { List<float> pattern = new List<float>(); foreach (object value in rawPattern) pattern.Add(Math.Max(.01f, F(value) * toMM / width)); if (pattern.Count >= 2) pen.DashPattern = pattern.ToArray(); }
+            if (rawPattern != null) { List<float> pattern = new List<float>(); foreach (object value in rawPattern) pattern.Add(Math.Max(.01f, Number(value) * toMM / width)); if (pattern.Count >= 2) pen.DashPattern = pattern.ToArray(); }
             g.DrawPath(pen, path);
             }
         }
@@ -318,7 +318,7 @@ static class FigureMetafile
         Color? fill = item.ContainsKey("fill") ? Paint(item["fill"]) : null;
         string value = (string)item["text"]; if (!fill.HasValue || string.IsNullOrEmpty(value)) return;
         FontStyle style = FontStyle.Regular; if (item.ContainsKey("bold") && (bool)item["bold"]) style |= FontStyle.Bold; if (item.ContainsKey("italic") && (bool)item["italic"]) style |= FontStyle.Italic;
-        float emMM = F(item["size"]) * toMM, x = F(item["x"]) * toMM, y = F(item["y"]) * toMM;
+        float emMM = Number(item["size"]) * toMM, x = Number(item["x"]) * toMM, y = Number(item["y"]) * toMM;
         // An unknown family name throws ArgumentException, so Arial is used instead.
         FontFamily family; try { family = new FontFamily((string)item["family"]); } catch (ArgumentException) { family = new FontFamily("Arial"); }
         // An unsupported style falls back to Regular, so the Font below is built with a style the
@@ -339,7 +339,7 @@ static class FigureMetafile
             System.Drawing.Drawing2D.GraphicsState saved = g.Save();
             // Rotate around the text origin (not by translating an unrotated reference point):
             // crossing/inverted bond labels must retain the exact pivot vector from the bond end.
-            float rotate = item.ContainsKey("rotate") ? F(item["rotate"]) : 0;
+            float rotate = item.ContainsKey("rotate") ? Number(item["rotate"]) : 0;
             g.TranslateTransform(x, y);
             if (Math.Abs(rotate) > .01f) g.RotateTransform(rotate);
             // One contiguous DrawString call can choose different fonts for neighbouring
@@ -358,14 +358,14 @@ static class FigureMetafile
                         // Paint a surrogate pair as one run and advance by the advances of both
                         // of its code units.
                         g.DrawString(value.Substring(i, 2), font, brush, cursor, -ascent, format);
-                        cursor += (F(advances[i]) + F(advances[i + 1])) * toMM;
+                        cursor += (Number(advances[i]) + Number(advances[i + 1])) * toMM;
                         i++;
                     }
                     else
                     {
                         // Whitespace is not painted; its measured advance is carried by the cursor.
                         if (!char.IsWhiteSpace(value[i])) g.DrawString(value[i].ToString(), font, brush, cursor, -ascent, format);
-                        cursor += F(advances[i]) * toMM;
+                        cursor += Number(advances[i]) * toMM;
                     }
                 }
             }
