@@ -149,7 +149,7 @@ static class OfficeClipboard
         if (memory == IntPtr.Zero) return null;
         // GlobalSize can report more than was originally stored, so the bytes returned may include
         // trailing padding.
-        int size = (int)((UIntPtr)GlobalSize(memory)).ToUInt32();
+        int size = (int)GlobalSize(memory).ToUInt32();
         IntPtr data = GlobalLock(memory); if (data == IntPtr.Zero) return null;
         try { byte[] bytes = new byte[size]; Marshal.Copy(data, bytes, 0, size); return bytes; }
         finally { GlobalUnlock(memory); }
@@ -231,7 +231,7 @@ static class FigureMetafile
             else if (command == "L") { PointF q = new PointF(n(), n()); p.AddLine(current, q); current = q; }
             else if (command == "C") { PointF c1 = new PointF(n(), n()), c2 = new PointF(n(), n()), q = new PointF(n(), n()); p.AddBezier(current, c1, c2, q); current = q; }
             else if (command == "Z") { p.CloseFigure(); open = false; }
-            else throw new System.IO.InvalidDataException("Ungültiger Pfad.");
+            else throw new InvalidDataException("Ungültiger Pfad.");
         }
         return p;
     }
@@ -244,7 +244,7 @@ static class FigureMetafile
         float width = Number(document["width"]) * toMM, height = Number(document["height"]) * toMM;
         // The negated comparison also rejects NaN sizes. Each side must be greater than 0 and at
         // most 2000 mm.
-        if (!(width > 0 && height > 0 && width <= 2000 && height <= 2000)) throw new System.IO.InvalidDataException("Ungültige Abbildungsgröße.");
+        if (!(width > 0 && height > 0 && width <= 2000 && height <= 2000)) throw new InvalidDataException("Ungültige Abbildungsgröße.");
         using (Graphics reference = Graphics.FromHwnd(IntPtr.Zero))
         { Metafile created; IntPtr hdc = reference.GetHdc();
           // EmfPlusDual writes both EMF+ records and plain EMF records, so readers without EMF+
